@@ -32,8 +32,8 @@ namespace ASPControlsExtended.Tests
     /// </summary>
     public class GridViewTests
     {
-        private static readonly string UpUrlName = "ASPControlsExtended.Controls.EmbeddedResources.arrowup.png";
-        private static readonly string DownUrlName = "ASPControlsExtended.Controls.EmbeddedResources.arrowdown.png";
+        private const string ArrowUpResource = "ASPControlsExtended.Controls.EmbeddedResources.arrowup.png";
+        private const string ArrowDownResource = "ASPControlsExtended.Controls.EmbeddedResources.arrowdown.png";
 
         private readonly Page page = new Page();
         private readonly HtmlForm form = new HtmlForm();
@@ -81,7 +81,7 @@ namespace ASPControlsExtended.Tests
 
         private string[] HeaderCells()
         {
-            return Regex.Matches(this.Render(), "<th[^>]*>(.*?)</th>", RegexOptions.Singleline)
+            return Regex.Matches(this.Render(), "<th[^>]*>.*?</th>", RegexOptions.Singleline)
                 .Cast<Match>().Select(m => m.Value).ToArray();
         }
 
@@ -163,7 +163,7 @@ namespace ASPControlsExtended.Tests
 
             string[] cells = this.HeaderCells();
             Assert.Contains("alt=\"Ascending\"", cells[0]);
-            Assert.Contains("src=\"" + this.ResourceUrl(UpUrlName) + "\"", cells[0]);
+            Assert.Contains("src=\"" + this.ResourceUrl(ArrowUpResource) + "\"", cells[0]);
             Assert.Contains("background-color:Yellow", cells[0]);
             Assert.DoesNotContain("<img", cells[1]);
 
@@ -172,7 +172,7 @@ namespace ASPControlsExtended.Tests
             cells = this.HeaderCells();
             Assert.DoesNotContain("<img", cells[0]);
             Assert.Contains("alt=\"Descending\"", cells[1]);
-            Assert.Contains("src=\"" + this.ResourceUrl(DownUrlName) + "\"", cells[1]);
+            Assert.Contains("src=\"" + this.ResourceUrl(ArrowDownResource) + "\"", cells[1]);
             Assert.Contains("class=\"sortedDown\"", cells[1]);
             Assert.DoesNotContain("Yellow", cells[1]);
 
@@ -265,7 +265,7 @@ namespace ASPControlsExtended.Tests
         {
             Assembly assembly = typeof(GridView).Assembly;
             var webResources = assembly.GetCustomAttributes<WebResourceAttribute>().ToDictionary(a => a.WebResource, a => a.ContentType);
-            foreach (string name in new[] { UpUrlName, DownUrlName })
+            foreach (string name in new[] { ArrowUpResource, ArrowDownResource })
             {
                 Assert.Equal("image/png", webResources[name]);
                 using (Stream stream = assembly.GetManifestResourceStream(name))
