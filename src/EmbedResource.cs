@@ -43,11 +43,9 @@ namespace ASPControlsExtended.Controls
             const string linkFormat = "<link href='{0}' rel='stylesheet' type='text/css' />";
             var link = control.Page.ClientScript.GetWebResourceUrl(control.GetType(), cssResourceName);
 
-            using (var cssLiteral = new LiteralControl(string.Format(linkFormat, link)))
-            {
-                cssLiteral.ID = "CssClassLiteral";
-                control.Page.Header.Controls.Add(cssLiteral);
-            };
+            var cssLiteral = new LiteralControl(string.Format(linkFormat, link));
+            cssLiteral.ID = "CssClassLiteral";
+            control.Page.Header.Controls.Add(cssLiteral);
         }
 
     }

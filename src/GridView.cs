@@ -494,7 +494,7 @@ namespace ASPControlsExtended.Controls
                 return;
             }
 
-            Table table = Controls[0] as Table;
+            Table table = (Controls.Count > 0) ? Controls[0] as Table : null;
             if ((table == null) || (table.Rows.Count == 0))
             {
                 base.Render(writer);
@@ -504,9 +504,10 @@ namespace ASPControlsExtended.Controls
             // row is added to carry the count.
             bool showPager = _recordCount > PageSize;
 
-            // The non-short-circuit | evaluates both sides, and the result is the same as ||.
-            bool addPagingRow = !showPager | this.PagerSettings.Position == PagerPosition.Bottom;
-            bool addPagingRowBefore = !showPager | this.PagerSettings.Position == PagerPosition.Top;
+            // The pager rows carry the count where PagerSettings.Position puts them, so rows are
+            // added only when there is no pager.
+            bool addPagingRow = !showPager;
+            bool addPagingRowBefore = !showPager;
 
             if (showPager)
             {

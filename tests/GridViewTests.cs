@@ -204,15 +204,18 @@ namespace ASPControlsExtended.Tests
             Assert.DoesNotContain("<td>a</td>", this.Render());
         }
 
-        /// <summary>With a pager the count text goes into the pager row, before the page links.</summary>
+        /// <summary>With a pager the count text goes only into the pager row, before the page links; an unbound grid shows none.</summary>
         [Fact]
         public void ItemCountInPagerRow()
         {
             this.grid.ItemCountVisible = true;
             this.grid.AllowPaging = true;
             this.grid.PageSize = 2;
+            Assert.DoesNotContain("recordCount", this.Render());
             this.Bind();
-            Assert.Contains("<div class='gridview__recordCount'>Showing 1 to 2 out of 5 items.</div></td><td><span>1</span>", this.Render());
+            string html = this.Render();
+            Assert.Contains("<div class='gridview__recordCount'>Showing 1 to 2 out of 5 items.</div></td><td><span>1</span>", html);
+            Assert.Equal(html.IndexOf("recordCount"), html.LastIndexOf("recordCount"));
 
             this.PostBack("Page$3");
             Assert.Contains(">Showing 5 to 5 out of 5 items.</div></td><td><a", this.Render());
