@@ -32,7 +32,7 @@ namespace ASPControlsExtended.Controls
         private TableItemStyle _sortDescendingStyle;
         private int _recordCount;
         private String _itemCountCssClass;
-        private string _defaultSortExpression;
+        private string _initialSortExpression;
         private string _arrowUpImageURL;
         private string _arrowDownImageURL;
 
@@ -209,8 +209,8 @@ namespace ASPControlsExtended.Controls
             {
                 // An explicit value wins. Otherwise the first column with a non-blank
                 // SortExpression is used, or an empty string when there is none.
-                if (!string.IsNullOrWhiteSpace(_defaultSortExpression))
-                    return _defaultSortExpression;
+                if (!string.IsNullOrWhiteSpace(_initialSortExpression))
+                    return _initialSortExpression;
 
                 if (this.Columns.Count == 0)
                     return "";
@@ -225,7 +225,7 @@ namespace ASPControlsExtended.Controls
             }
             set
             {
-                _defaultSortExpression = value;
+                _initialSortExpression = value;
             }
         }
 
@@ -426,13 +426,13 @@ namespace ASPControlsExtended.Controls
                 return;
             }
 
-            TableRow row1 = table.Rows[0];
-            if (row1 == null)
+            TableRow firstRow = table.Rows[0];
+            if (firstRow == null)
                 return;
 
-            TableCell col1 = new TableCell();
-            col1.Controls.Add(countText);
-            row1.Controls.AddAt(0, col1);
+            TableCell countCell = new TableCell();
+            countCell.Controls.Add(countText);
+            firstRow.Controls.AddAt(0, countCell);
         }
 
         private string GetRecordCountText()
