@@ -28,9 +28,9 @@ namespace ASPControlsExtended.Controls
             // A header literal with ID "CssClassLiteral" marks the stylesheet as already linked,
             // so at most one link is added per page whatever the resource name. Page.Header must
             // not be null here.
-            foreach (var c in control.Page.Header.Controls)
+            foreach (Control c in control.Page.Header.Controls)
             {
-                if (((Control)c).ID == "CssClassLiteral")
+                if (c.ID == "CssClassLiteral")
                 {
                     linkExists = true;
                     break;

@@ -92,21 +92,20 @@ namespace ASPControlsExtended.Controls
                 // The key is the control ID plus a suffix, e.g. ID "grid1" gives
                 // "grid1ItemCountText".
                 var value = ViewState[String.Format("{0}{1}", this.ID, "ItemCountText")];
-                object returnValue = value;
                 if (value == null)
                 {
                     // With no stored text the default follows AllowPaging: without paging only the
                     // total {2} is shown.
                     if (!(this.AllowPaging))
                     {
-                        returnValue = "Showing {2} items.";
+                        value = "Showing {2} items.";
                     }
                     else
                     {
-                        returnValue = "Showing {0} to {1} out of {2} items.";
+                        value = "Showing {0} to {1} out of {2} items.";
                     }
                 }
-                return ((String)returnValue);
+                return ((String)value);
             }
             set
             {
@@ -150,15 +149,14 @@ namespace ASPControlsExtended.Controls
         {
             get
             {
-                var value = ViewState[String.Format("{0}{1}", this.ID, "SortExpression")];
-                String cast = (value as String);
+                String sortExpression = ViewState[String.Format("{0}{1}", this.ID, "SortExpression")] as String;
                 // An empty or whitespace value stored in view state counts as unset and falls back
                 // to InitialSortExpression.
-                if (cast == null || cast.Trim().Length == 0)
+                if (sortExpression == null || sortExpression.Trim().Length == 0)
                 {
                     return InitialSortExpression;
                 }
-                return cast;
+                return sortExpression;
             }
             set
             {
@@ -346,7 +344,7 @@ namespace ASPControlsExtended.Controls
                 }
                 else
                 {
-                    CurrentSortDirection = System.Web.UI.WebControls.SortDirection.Ascending;
+                    CurrentSortDirection = SortDirection.Ascending;
                 }
             }
             else
@@ -504,11 +502,6 @@ namespace ASPControlsExtended.Controls
             // row is added to carry the count.
             bool showPager = _recordCount > PageSize;
 
-            // The pager rows carry the count where PagerSettings.Position puts them, so rows are
-            // added only when there is no pager.
-            bool addPagingRow = !showPager;
-            bool addPagingRowBefore = !showPager;
-
             if (showPager)
             {
                 if (PagerSettings.Position == PagerPosition.Top || PagerSettings.Position == PagerPosition.TopAndBottom)
@@ -521,13 +514,10 @@ namespace ASPControlsExtended.Controls
                     AddRecordCountTextToPagerRow(table, table.Rows.Count - 1);
                 }
             }
-
-            if (addPagingRow)
+            else
             {
+                // Without a pager the count goes into rows added above and below the grid.
                 AddPagerRow(table, PagerPosition.Top);
-            }
-            if (addPagingRowBefore)
-            {
                 AddPagerRow(table, PagerPosition.Bottom);
             }
 
@@ -567,8 +557,7 @@ namespace ASPControlsExtended.Controls
             var imageId = string.Concat(this.ID, "_image");
             // Prevents a second arrow if this runs again for the same cell. The ID is built from
             // the control ID, so only one arrow per grid is expected.
-            var ctrl = sortedCell.FindControl(imageId);
-            if (ctrl != null)
+            if (sortedCell.FindControl(imageId) != null)
                 return;
 
             TableItemStyle imageSortStyle = null;
