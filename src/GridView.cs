@@ -516,7 +516,6 @@ namespace ASPControlsExtended.Controls
             }
             else
             {
-                // Without a pager the count goes into rows added above and below the grid.
                 AddPagerRow(table, PagerPosition.Top);
                 AddPagerRow(table, PagerPosition.Bottom);
             }
